@@ -137,6 +137,31 @@ namespace Valralio.Tasks
     protected override bool                    ReadServerManagerStateDuringInitialization => false;
     protected override bool                    IsTaskLongRunning                 => true;
 
+    /// <summary>
+    /// Attaches the shared player and hooks its events, the foreground's messages and the
+    /// transport buttons. The task runs on after this returns.
+    /// </summary>
+    protected override Task RunTaskAsync(Windows.ApplicationModel.Background.IBackgroundTaskInstance taskInstance)
+    {
+      var player = BackgroundMediaPlayer.Current;
+      attachedMediaPlayer = player;
+      player.CurrentStateChanged += BackgroundMediaPlayer_CurrentStateChanged;
+      player.MediaEnded += BackgroundMediaPlayer_MediaEnded;
+      player.MediaFailed += BackgroundMediaPlayer_MediaFailed;
+      player.MediaOpened += BackgroundMediaPlayer_MediaOpened;
+      BackgroundMediaPlayer.MessageReceivedFromForeground += BackgroundMediaPlayer_MessageReceivedFromForeground;
+
+      systemTrayControls = player.SystemMediaTransportControls;
+      systemTrayControls.ButtonPressed += SystemTrayControls_ButtonPressed;
+      systemTrayControls.IsEnabled = true;
+      systemTrayControls.IsPlayEnabled = true;
+      systemTrayControls.IsPauseEnabled = true;
+
+      backgroundTaskStarted.Set();
+      ValralioTrace.Info("[{0}] - Started", GetType().Name);
+      return Task.CompletedTask;
+    }
+
     protected override void Register(Windows.ApplicationModel.Background.BackgroundTaskBuilder builder)
     {
       // Don't watch Application Suspend/Resume in the Background Task.
@@ -212,6 +237,26 @@ namespace Valralio.Tasks
     /// Async void handlers must catch everything, since an exception that escapes would tear down
     /// the background process.
     /// </summary>
+    /// <summary>
+    /// Shows the state on the transport controls and tells the foreground; while playing, the
+    /// position is saved to Preferences every second.
+    /// </summary>
+    private void OnCurrentStateChanged(MediaPlayer sender)
+    {
+      var state = sender.CurrentState;
+      ValralioTrace.Debug("[{0}] - Player state is now {1}", GetType().Name, state);
+
+      UpdateTransportControlPlaybackStatus(state);
+      TrySendMessageToForeground("CurrentStateChanged", state.ToString());
+      AudioPlayerController.Current.TrySetPendingPosition();
+
+      if (state == MediaPlayerState.Playing)
+      {
+        playbackDisposable?.Dispose();
+        playbackDisposable = new Timer(_ => Preferences.Current.MusicPlayQueueSelectedItemProgress = sender.Position, null, 1000, 1000);
+      }
+    }
+
     private async void BackgroundMediaPlayer_MediaEnded(MediaPlayer sender, object args)
     {
       try
@@ -254,7 +299,7 @@ namespace Valralio.Tasks
 
         try
         {
-          var connected = await AudioPlayerController.Current.WaitForServerConnectionAsync(token: token);
+          var connected = await AudioPlayerController.Current.WaitForServerConnectionAsync(cancellationToken: token);
           if (connected)
           {
             try
@@ -352,7 +397,7 @@ namespace Valralio.Tasks
           // With no current track, playback starts from the controller's selection. Otherwise Play
           // only resumes a paused player and is ignored in any other state.
           if (audioPlayerController.CurrentTrack == null)
-            await audioPlayerController.PlayTrackAsync(token: token).ConfigureAwait(false);
+            await audioPlayerController.PlayTrackAsync(cancellationToken: token).ConfigureAwait(false);
           else if (player.CurrentState == MediaPlayerState.Paused)
             player.Play();
           break;
@@ -468,7 +513,7 @@ namespace Valralio.Tasks
             var definition   = playlistXml.FromXml<ValralioAudioPlayerAgentPlaylistDefinition>();
             var currentTrack = AudioPlayerController.Current.FindTrack(definition.CurrentTrackTag);
 
-            await AudioPlayerController.Current.PlayTrackAsync(token: token, track: currentTrack).ConfigureAwait(false);
+            await AudioPlayerController.Current.PlayTrackAsync(cancellationToken: token, trackToPlay: currentTrack).ConfigureAwait(false);
 
             break;
 

@@ -1,9 +1,14 @@
+using System.Runtime.Serialization;
+
 namespace Valralio.Tasks
 {
     /// <summary>
-    /// Has no members; instances carry no state.
+    /// Tells the foreground app which track is current: its play queue item id and tag.
     /// </summary>
+    [DataContract]
     internal sealed class TrackIdentifierImpl
     {
+        [DataMember] public string PlayQueueItemId { get; set; }
+        [DataMember] public string Tag { get; set; }
     }
 }

@@ -26,6 +26,21 @@ namespace Valralio.Tasks
         }
 
         #endregion
+        #region Properties
+
+        [DataMember] public Uri Source { get; private set; }
+        [DataMember] public string Title { get; private set; }
+        [DataMember] public string Artist { get; private set; }
+        [DataMember] public string Album { get; private set; }
+        [DataMember] public string Tag { get; private set; }
+        [DataMember] public string PlayQueueItemId { get; private set; }
+
+        /// <summary>
+        /// The synced file to play instead of Source; null for media from a server.
+        /// </summary>
+        public StorageFile SourceFile { get; private set; }
+
+        #endregion
         #region Public Methods
 
         /// <summary>
