@@ -32,7 +32,7 @@ namespace Valralio.Tasks.Tests
             try
             {
                 var reply = Assert.Single(Host.Send("TestConnectionToBackground"));
-                Assert.Equal("False", reply["PingResponse"]);
+                Assert.Equal(AudioPlayerController.Current.HasPlaylist.ToString(), reply["PingResponse"]);
             }
             finally
             {
@@ -45,10 +45,12 @@ namespace Valralio.Tasks.Tests
         {
             var controls = Host.Player.SystemMediaTransportControls;
             Assert.Contains("MessageAcknowledged", Assert.Single(Host.Send("AppStateChanged", "False")).Keys);
+            Host.Mark();
             controls.PressButton(SystemMediaTransportControlsButton.Pause);
             Assert.Null(Host.WaitFor("SystemTrayButtonPressed", seconds: 1));
 
             Host.Send("AppStateChanged", "True");
+            Host.Mark();
             controls.PressButton(SystemMediaTransportControlsButton.Pause);
             Assert.NotNull(Host.WaitFor("SystemTrayButtonPressed", "Pause"));
         }

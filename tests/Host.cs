@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -25,7 +24,8 @@ namespace Valralio.Tasks.Tests
     {
         public static readonly string Device = Path.Combine(Path.GetTempPath(), "valralio-tests-" + Environment.ProcessId);
         private static readonly StringBuilder output = new StringBuilder();
-        private static readonly BlockingCollection<ValueSet> messages = new BlockingCollection<ValueSet>();
+        private static readonly List<ValueSet> received = new List<ValueSet>();
+        private static int mark;
         private static readonly Lazy<HostedBackgroundTaskInstance> audioTask = new Lazy<HostedBackgroundTaskInstance>(StartAudioTask);
 
         public static string Output
@@ -55,37 +55,51 @@ namespace Valralio.Tasks.Tests
         }
 
         /// <summary>
-        /// Sends a foreground message with a fresh id and returns what the task sends until the reply
-        /// that carries that id.
+        /// Sends a foreground message with a fresh id and returns what the task sent from then until
+        /// the reply that carries that id.
         /// </summary>
         public static List<ValueSet> Send(string code, string text = "")
         {
             _ = AudioTask;
             var id = Guid.NewGuid().ToString("N");
+            int start;
+            lock (received)
+                start = received.Count;
             BackgroundMediaPlayer.SendMessageToBackground(new ValueSet { { code, text }, { "MessageId", id } });
-            var received = new List<ValueSet>();
-            while (!received.Any(m => m.TryGetValue("MessageId", out var replyId) && (string) replyId == id))
-                received.Add(Next(TimeSpan.FromSeconds(20)) ?? throw new TimeoutException($"No reply to {code}"));
-            return received;
+
+            var reply = -1;
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                lock (received)
+                    return (reply = received.FindIndex(start, m => m.TryGetValue("MessageId", out var replyId) && (string) replyId == id)) >= 0;
+            }, 20000), $"No reply to {code}");
+            lock (received)
+                return received.GetRange(start, reply - start + 1);
         }
 
         /// <summary>
-        /// Waits for a message from the task with the code, and the text if given; null if none comes.
+        /// Waits for a message since the last mark with the code, and the text if given; null if
+        /// none comes.
         /// </summary>
         public static ValueSet WaitFor(string code, string text = null, double seconds = 10)
         {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            for (var message = Next(end - DateTime.UtcNow); message != null; message = Next(end - DateTime.UtcNow))
-                if (message.TryGetValue(code, out var value) && (text == null || (string) value == text))
-                    return message;
-            return null;
+            ValueSet found = null;
+            SpinWait.SpinUntil(() =>
+            {
+                lock (received)
+                    found = received.Skip(mark).FirstOrDefault(m => m.TryGetValue(code, out var value) && (text == null || (string) value == text));
+                return found != null;
+            }, TimeSpan.FromSeconds(seconds));
+            return found;
         }
 
-        public static void DropMessages()
+        /// <summary>
+        /// Later waits look only at the messages that come after this.
+        /// </summary>
+        public static void Mark()
         {
-            while (messages.TryTake(out _))
-            {
-            }
+            lock (received)
+                mark = received.Count;
         }
 
         /// <summary>
@@ -111,14 +125,13 @@ namespace Valralio.Tasks.Tests
             return printed + error.Result;
         }
 
-        private static ValueSet Next(TimeSpan timeout)
-        {
-            return messages.TryTake(out var message, timeout < TimeSpan.Zero ? TimeSpan.Zero : timeout) ? message : null;
-        }
-
         private static HostedBackgroundTaskInstance StartAudioTask()
         {
-            BackgroundMediaPlayer.MessageReceivedFromBackground += (sender, e) => messages.Add(e.Data);
+            BackgroundMediaPlayer.MessageReceivedFromBackground += (sender, e) =>
+            {
+                lock (received)
+                    received.Add(e.Data);
+            };
             var instance = new HostedBackgroundTaskInstance();
             new AudioPlayerTaskRunner().Run(instance);
             SpinWait.SpinUntil(() => AudioPlayerBackgroundTask.AttachedMediaPlayer != null, 10000);
