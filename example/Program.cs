@@ -42,6 +42,7 @@ while ((line = Console.ReadLine()) != null)
         continue;
 
     var words = line.Split(' ', 2);
+    lastMessage = DateTime.UtcNow;
     var player = BackgroundMediaPlayer.Current;
     switch (words[0])
     {
@@ -83,7 +84,7 @@ while ((line = Console.ReadLine()) != null)
     }
 
     // Lets the task settle, as a person would wait, before the next line: until the player is not
-    // opening and no message has come for half a second.
+    // opening and no message has come for half a second since the line.
     SpinWait.SpinUntil(() => BackgroundMediaPlayer.Current.CurrentState != MediaPlayerState.Opening && DateTime.UtcNow - lastMessage > TimeSpan.FromSeconds(0.5), TimeSpan.FromSeconds(15));
 }
 

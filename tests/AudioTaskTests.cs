@@ -80,13 +80,15 @@ namespace Valralio.Tasks.Tests
         }
 
         [Fact]
-        public void CancelCompletesTheDeferralAndShutsThePlayerDown()
+        public void CancelSavesThePositionCompletesTheDeferralAndShutsThePlayerDown()
         {
-            var printed = Host.RunExample(Path.Combine(Host.Device, "cancel"), "Valralio.Tasks.AudioPlayerTaskRunner", "TestConnectionToBackground", "!state", "!cancel", "!state");
+            var device = Path.Combine(Host.Device, "cancel");
+            var printed = Host.RunExample(device, "Valralio.Tasks.AudioPlayerTaskRunner", "TestConnectionToBackground", "!state", "!cancel", "!state");
 
             Assert.Contains("Controls: enabled", printed);
             Assert.Contains("Cancelled: Abort", printed);
             Assert.Contains("State: Closed at 00:00:00\nControls: disabled", printed);
+            Assert.Contains("MusicPlayQueueSelectedItemProgress\tInt64\t0", File.ReadAllText(Path.Combine(device, "settings.txt")));
         }
     }
 }

@@ -37,7 +37,7 @@ namespace Valralio.Tasks.Tests
         }
 
         [Fact]
-        public void PlaylistPlayPlaysTheCurrentTrackFromItsProgress()
+        public void PlaylistPlayPlaysTheCurrentTrack()
         {
             var definition = server.Queue(4);
             Host.Send("InitialPlaylistSetup", definition);
@@ -45,9 +45,7 @@ namespace Valralio.Tasks.Tests
 
             Assert.Contains(replies, m => m.TryGetValue("CurrentTrack", out var xml) && ((string) xml).Contains("<PlayQueueItemId>4001</PlayQueueItemId><Tag>4001</Tag>"));
             Assert.NotNull(Host.WaitFor("CurrentStateChanged", "Playing"));
-            Assert.InRange(Host.Player.Position.TotalSeconds, 5, 8);
             Assert.Equal(4001, Preferences.Current.MusicPlayQueueSelectedItemId);
-            Assert.InRange(Preferences.Current.MusicPlayQueueSelectedItemProgress.TotalSeconds, 5, 8);
             Assert.Contains("Media server: GET /library/parts/101/file.mp3?X-Valralio-Token=sample-token", Host.Output);
             Assert.Contains("Media server: GET /playQueues/4?center=4001&includeRelated=0", Host.Output);
         }

@@ -208,7 +208,11 @@ namespace Windows.Media.Playback
         internal void Close()
         {
             Interlocked.Increment(ref sourceVersion);
-            CurrentState = MediaPlayerState.Closed;
+            lock (gate)
+            {
+                position = Position;
+                CurrentState = MediaPlayerState.Closed;
+            }
         }
 
         private void Open(Func<Task<byte[]>> read)
