@@ -23,14 +23,14 @@ namespace Valralio.Tasks.Tests
         [Fact]
         public void InitialPlaylistSetupAndPlaylistChangeLoadTheServerQueue()
         {
-            Assert.Equal("True", Host.Send("InitialPlaylistSetup", server.Queue(2))[0]["ReceivedPlaylist"]);
+            Assert.Equal("True", Host.Send("InitialPlaylistSetup", server.Queue(2)).Last()["ReceivedPlaylist"]);
             var controls = Host.Player.SystemMediaTransportControls;
             Assert.Equal($"Music \"Morning Tide\" \"The Sample Band\" http://127.0.0.1:{server.Port}/photo/:/transcode?width=256&height=256&url=%2Flibrary%2Fmetadata%2F10%2Fthumb&X-Valralio-Token=sample-token", controls.DisplayUpdater.Display);
             Assert.True(controls.IsNextEnabled);
             Assert.False(controls.IsPreviousEnabled);
 
             var second = server.Queue(3, track: 2);
-            Assert.Equal("True", Host.Send("PlaylistChange", second)[0]["ReceivedPlaylist"]);
+            Assert.Equal("True", Host.Send("PlaylistChange", second).Last()["ReceivedPlaylist"]);
             Host.Send("PlaylistPlay", second);
             Assert.True(controls.IsNextEnabled && controls.IsPreviousEnabled);
             Assert.Contains("\"Long Road\"", controls.DisplayUpdater.Display);
@@ -56,7 +56,7 @@ namespace Valralio.Tasks.Tests
             Directory.CreateDirectory(Path.Combine(Host.Device, "LocalState"));
             File.WriteAllText(Path.Combine(Host.Device, "LocalState", "ServerManagerState.xml"), server.Example("ServerManagerState.xml"));
 
-            Assert.Equal("True", Host.Send("PlaylistChange", server.Example("playlist-by-id.xml"))[0]["ReceivedPlaylist"]);
+            Assert.Equal("True", Host.Send("PlaylistChange", server.Example("playlist-by-id.xml")).Last()["ReceivedPlaylist"]);
             Assert.Null(Host.WaitFor("ErrorProcessPlaylistFailed", seconds: 1));
         }
 

@@ -23,15 +23,21 @@ namespace Valralio.Tasks.Tests
                 File.Copy(file, copy);
             }
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint) listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = FreePort();
             Start();
         }
 
         public string Library { get; }
         public int Port { get; }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
 
         public void Start() => server = new MediaServer.MediaServer(Library, Port);
 
