@@ -35,7 +35,7 @@ namespace Valralio.Tasks
             var lastUploaded = Preferences.Current.CameraUploadLastUploadedDate;
             var pictures = await KnownFolders.CameraRoll.GetFilesAsync().ConfigureAwait(false);
 
-            foreach (var picture in pictures.Where(p => p.DateCreated > lastUploaded).OrderBy(p => p.DateCreated))
+            foreach (var picture in pictures.Where(p => p.DateCreated > lastUploaded).OrderBy(p => p.DateCreated).ThenBy(p => p.Name))
             {
                 if (token.IsCancellationRequested)
                 {
