@@ -22,16 +22,11 @@ namespace Valralio.Tasks
 
         protected override async Task RunTaskAsync(IBackgroundTaskInstance taskInstance)
         {
-            var token = BackgroundTaskCancellationToken;
-            var server = ValralioServerManager.Current.PrimaryServer;
-            if (server == null)
-            {
-                ValralioTrace.Warning("[{0}] - No primary server to upload to", GetType().Name);
+            var client = await ConnectToPrimaryServerAsync().ConfigureAwait(false);
+            if (client == null)
                 return;
-            }
 
-            await server.RefreshActiveConnectionAsync(false, token).ConfigureAwait(false);
-            var client = ValralioClient.FromDevice(server, Timeouts.ClientDefault);
+            var token = BackgroundTaskCancellationToken;
             var lastUploaded = Preferences.Current.CameraUploadLastUploadedDate;
             var pictures = await KnownFolders.CameraRoll.GetFilesAsync().ConfigureAwait(false);
 

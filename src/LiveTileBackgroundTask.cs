@@ -23,20 +23,14 @@ namespace Valralio.Tasks
 
         protected override async Task RunTaskAsync(IBackgroundTaskInstance taskInstance)
         {
-            var token = BackgroundTaskCancellationToken;
-            var server = ValralioServerManager.Current.PrimaryServer;
-            if (server == null)
-            {
-                ValralioTrace.Warning("[{0}] - No primary server to show on the tile", GetType().Name);
+            var client = await ConnectToPrimaryServerAsync().ConfigureAwait(false);
+            if (client == null)
                 return;
-            }
-
-            await server.RefreshActiveConnectionAsync(false, token).ConfigureAwait(false);
 
             ValralioContainer recentlyAdded;
             try
             {
-                recentlyAdded = await ValralioClient.FromDevice(server, Timeouts.ClientDefault).GetContainerAsync("/library/recentlyAdded", token).ConfigureAwait(false);
+                recentlyAdded = await client.GetContainerAsync("/library/recentlyAdded", BackgroundTaskCancellationToken).ConfigureAwait(false);
             }
             catch (ValralioException ex)
             {

@@ -87,6 +87,23 @@ namespace Valralio.Library
         /// </summary>
         protected abstract Task RunTaskAsync(IBackgroundTaskInstance taskInstance);
 
+        /// <summary>
+        /// A client of the saved primary server over its first available connection; null, with a
+        /// trace, when no primary server is saved.
+        /// </summary>
+        protected async Task<ValralioClient> ConnectToPrimaryServerAsync()
+        {
+            var server = ValralioServerManager.Current.PrimaryServer;
+            if (server == null)
+            {
+                ValralioTrace.Warning("[{0}] - No primary server is saved", GetType().Name);
+                return null;
+            }
+
+            await server.RefreshActiveConnectionAsync(false, BackgroundTaskCancellationToken).ConfigureAwait(false);
+            return ValralioClient.FromDevice(server, Timeouts.ClientDefault);
+        }
+
         protected virtual Task OnCanceledAsync(IBackgroundTaskInstance sender, BackgroundTaskCancellationReason reason)
         {
             ValralioTrace.Info("[{0}] - Cancelled: {1}", GetType().Name, reason);

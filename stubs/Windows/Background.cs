@@ -24,7 +24,6 @@ namespace Windows.ApplicationModel.Background
     public enum BackgroundTaskCancellationReason
     {
         Abort,
-        Terminating,
     }
 
     public sealed class BackgroundTaskBuilder

@@ -18,15 +18,11 @@ namespace Windows.Foundation.Metadata
 {
     public enum MarshalingType
     {
-        None,
         Agile,
-        Standard,
     }
 
     public enum ThreadingModel
     {
-        STA,
-        MTA,
         Both,
     }
 

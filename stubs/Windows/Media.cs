@@ -36,13 +36,8 @@ namespace Windows.Media
         Play,
         Pause,
         Stop,
-        Record,
-        FastForward,
-        Rewind,
         Next,
         Previous,
-        ChannelUp,
-        ChannelDown,
     }
 
     public sealed class SystemMediaTransportControlsButtonPressedEventArgs

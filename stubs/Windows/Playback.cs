@@ -25,10 +25,8 @@ namespace Windows.Media.Playback
 
     public enum MediaPlayerError
     {
-        Unknown,
         Aborted,
         NetworkError,
-        DecodingError,
         SourceNotSupported,
     }
 
