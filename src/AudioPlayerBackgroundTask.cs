@@ -234,10 +234,6 @@ namespace Valralio.Tasks
     }
 
     /// <summary>
-    /// Async void handlers must catch everything, since an exception that escapes would tear down
-    /// the background process.
-    /// </summary>
-    /// <summary>
     /// Shows the state on the transport controls and tells the foreground; while playing, the
     /// position is saved to Preferences every second.
     /// </summary>
@@ -257,6 +253,10 @@ namespace Valralio.Tasks
       }
     }
 
+    /// <summary>
+    /// Async void handlers must catch everything, since an exception that escapes would tear down
+    /// the background process.
+    /// </summary>
     private async void BackgroundMediaPlayer_MediaEnded(MediaPlayer sender, object args)
     {
       try
