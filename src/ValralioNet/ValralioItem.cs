@@ -65,12 +65,13 @@ namespace ValralioNet
         /// </summary>
         public async Task<ValralioItem> GetLocallySyncedItemAsync(bool includeIncomplete)
         {
-            var path = SyncStorage.Current.GetLocalPath($"library/metadata/{Get("ratingKey")}");
+            var key = $"library/metadata/{Get("ratingKey")}";
+            var path = SyncStorage.Current.GetLocalPath(key);
             if (Get("ratingKey") == null || !File.Exists(path))
                 return null;
 
-            var container = XElement.Parse(await File.ReadAllTextAsync(path).ConfigureAwait(false));
-            var synced = container.Elements().Select(e => new ValralioItem(HttpListener.Current.Client, e)).FirstOrDefault();
+            var container = ValralioContainer.FromXml(HttpListener.Current.Client, key, XElement.Parse(await File.ReadAllTextAsync(path).ConfigureAwait(false)));
+            var synced = container.Children.FirstOrDefault();
             return synced != null && (includeIncomplete || synced.IsAccessible) ? synced : null;
         }
     }
