@@ -315,7 +315,7 @@ namespace Valralio.Tasks
           TrySendMessageToForeground(nameof(I18N.ErrorCheckNetworkConnectionFailed), "Unable to connect to the server");
           return;
         }
-        catch (ValralioException pex)
+        catch (Exception pex)
         {
           CrashReportHelper.LogException(pex);
         }

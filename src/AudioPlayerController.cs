@@ -817,8 +817,8 @@ namespace Valralio.Tasks
         }
 
         /// <summary>
-        /// Replaces updatedPlaylist's tracks with the server's queue window. Fetch errors and empty
-        /// responses leave the existing tracks untouched.
+        /// Replaces updatedPlaylist's tracks with the server's queue window. Fetch errors, empty
+        /// responses and cancellation leave the existing tracks untouched.
         /// </summary>
         async Task UpdatePlayQueueAsync(ValralioClient client, ValralioAudioPlayerAgentPlaylist updatedPlaylist, int? centeredItemId, bool includeRelated, CancellationToken cancellationToken)
         {
@@ -856,9 +856,9 @@ namespace Valralio.Tasks
 
             ValralioTrace.Info($"[{GetType().Name}] - Scrolled PQ window. Received queue with {newQueueContainer.Children.Count} items");
 
-            // Cleared only after a non-empty queue arrived, so a failed fetch never empties the
-            // playlist.
-            updatedPlaylist.Playlist.Clear();
+            // Filled into a new list that replaces the tracks only at the end, so a failed fetch or
+            // an update cancelled by a newer one never empties the playlist.
+            var tracks = new List<ValralioAudioTrack>();
 
             var preferSyncedContentForPlayback = Preferences.Current.SyncPreferSyncedContentForPlayback;
             var localTrackCount = 0;
@@ -895,8 +895,10 @@ namespace Valralio.Tasks
                     Tag = item.GetAudioTag(),
                 };
 
-                updatedPlaylist.Playlist.Add(track);
+                tracks.Add(track);
             }
+
+            updatedPlaylist.Playlist = tracks;
 
             ValralioTrace.Debug("[{0}] - PreferSyncedContentForPlayback is {1}. {2} of {3} tracks playing from locally synced media", GetType().Name, preferSyncedContentForPlayback, localTrackCount, newQueueContainer.Children.Count);
         }
