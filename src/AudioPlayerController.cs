@@ -104,7 +104,7 @@ namespace Valralio.Tasks
                     // setInitialPlayQueueTask.
                     if (playlistDefinition.IsLocalPlayQueue)
                     {
-                        if (await CreateAndSetPlaylistFromLocalPlayQueyeAsync(playlistDefinition, newPlaylist, client, cancellationToken).ConfigureAwait(false))
+                        if (await CreateAndSetPlaylistFromLocalPlayQueueAsync(playlistDefinition, newPlaylist, client, cancellationToken).ConfigureAwait(false))
                         {
                             // Only the initial setup pushes the saved current track to the system
                             // media controls. Later definitions leave the controls alone until a
@@ -632,7 +632,7 @@ namespace Valralio.Tasks
             return true;
         }
 
-        async Task<bool> CreateAndSetPlaylistFromLocalPlayQueyeAsync(
+        async Task<bool> CreateAndSetPlaylistFromLocalPlayQueueAsync(
             ValralioAudioPlayerAgentPlaylistDefinition playlistDefinition, 
             ValralioAudioPlayerAgentPlaylist playlist, 
             ValralioClient client, 
