@@ -441,15 +441,13 @@ namespace Valralio.Tasks
                 TrackImpl newTrack;
                 try
                 {
-                    var playbackResult = await TrackImpl.FromValralioAudioTrackAsync(track, qualityDecisionEngine);
-                    if (playbackResult == null)
+                    newTrack = await TrackImpl.FromValralioAudioTrackAsync(track, qualityDecisionEngine);
+                    if (newTrack == null)
                     {
                         ValralioTrace.Error("[{0}] - Unable to create new track", GetType().Name);
                         AudioPlayerBackgroundTask.TrySendMessageToForeground("ErrorCreateTrackFailed", "Unable to create audio track", null, false);
                         return;
                     }
-
-                    newTrack = playbackResult;
                 }
                 catch (ValralioServerMediaDecisionErrorException ex)
                 {
@@ -673,16 +671,14 @@ namespace Valralio.Tasks
                     }
 
                     // Track PlayQueue is referencing the singular container in which tracks only refer to album and maybe other atoms of a music collection
-                    var originatingContainer = await client.GetContainerAsync(playlistDefinition.OriginatingContainerAddress, cancellationToken);
-                    playQueueContainer = originatingContainer;
+                    playQueueContainer = await client.GetContainerAsync(playlistDefinition.OriginatingContainerAddress, cancellationToken);
                 }
 
                 // Containers with no direct media items, such as artists or albums, are expanded
                 // to their leaf tracks.
                 if (!playQueueContainer.Children.Any(c => c.IsMediaItem))
                 {
-                    var resolvePlayQueueContainer = await new LeafItemResolver().ResolveAsync(playQueueContainer).ConfigureAwait(false);
-                    playQueueContainer = resolvePlayQueueContainer;
+                    playQueueContainer = await new LeafItemResolver().ResolveAsync(playQueueContainer).ConfigureAwait(false);
                 }
 
                 // Marks the container as a play queue rather than a library view.
