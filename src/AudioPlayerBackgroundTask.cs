@@ -171,7 +171,7 @@ namespace Valralio.Tasks
     /// Order matters here. The position is saved first, then the base class cancels, and the shared
     /// player is shut down last.
     /// </summary>
-    protected override async Task OnCanceledAsync(Windows.ApplicationModel.Background.IBackgroundTaskInstance s, Windows.ApplicationModel.Background.BackgroundTaskCancellationReason reason)
+    protected override async Task OnCanceledAsync(Windows.ApplicationModel.Background.IBackgroundTaskInstance sender, Windows.ApplicationModel.Background.BackgroundTaskCancellationReason reason)
     {
       // This might be our last chance to grab the current position.
 
@@ -189,7 +189,7 @@ namespace Valralio.Tasks
 
       // ConfigureAwait(false) lets the rest of the method continue on any thread, because none of
       // it needs the original context.
-      await base.OnCanceledAsync(s, reason).ConfigureAwait(false);
+      await base.OnCanceledAsync(sender, reason).ConfigureAwait(false);
 
       try
       {
@@ -315,9 +315,9 @@ namespace Valralio.Tasks
           TrySendMessageToForeground(nameof(I18N.ErrorCheckNetworkConnectionFailed), "Unable to connect to the server");
           return;
         }
-        catch (Exception pex)
+        catch (Exception ex)
         {
-          CrashReportHelper.LogException(pex);
+          CrashReportHelper.LogException(ex);
         }
       }
 
@@ -447,8 +447,8 @@ namespace Valralio.Tasks
       string messageId = null;
       // The MessageId is read before the loop because any handler may use it. Each handler that
       // replies with it sets it to null, so at most one acknowledgement goes out.
-      if (args.Data.TryGetValue("MessageId", out object _messageId))
-        messageId = _messageId as string;
+      if (args.Data.TryGetValue("MessageId", out object messageIdValue))
+        messageId = messageIdValue as string;
 
       ValralioTrace.Info("[{0}] - Message received from foreground: {1}", nameof(AudioPlayerBackgroundTask), args.Data.ToTraceString());
 
